@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
@@ -33,6 +34,8 @@ public sealed class Plugin : BaseUnityPlugin
     // One effect per level (CustomStatusEffect requires unique names), each
     // carrying a native running stamina penalty.
     internal static readonly int[] StrainHashes = { 0, "FitnessRunStrain1".GetStableHashCode(), "FitnessRunStrain2".GetStableHashCode(), "FitnessRunStrain3".GetStableHashCode() };
+
+    private static readonly List<CustomStatusEffect> strainEffects = new();
 
     private Harmony patches = null!;
 
@@ -74,8 +77,10 @@ public sealed class Plugin : BaseUnityPlugin
             effect.m_runStaminaDrainModifier = StrainState.StaminaPenalty(level);
             var customEffect = new CustomStatusEffect(effect, fixReference: false);
             if (!ItemManager.Instance.AddStatusEffect(customEffect)) throw new InvalidOperationException("Could not register " + effect.name);
+            strainEffects.Add(customEffect);
         }
         Treadmill.Register();
+        Sportswear.Register();
         // Unsubscribing makes registration run only once, even if the event fires again.
         PrefabManager.OnVanillaPrefabsAvailable -= Register;
         Logger.LogInfo("Fitness registered: treadmill training and three running muscle-strain levels.");
@@ -85,8 +90,17 @@ public sealed class Plugin : BaseUnityPlugin
     {
         PrefabManager.OnVanillaPrefabsAvailable -= Register;
         Treadmill.Shutdown();
+        Sportswear.Shutdown();
         StrainController.Shutdown();
-        patches?.UnpatchSelf();
+        // The strain effects leave the item database and Jotunn's registry, so a later load can add them again.
+        foreach (var customEffect in strainEffects)
+        {
+            if (ObjectDB.instance) ObjectDB.instance.m_StatusEffects.Remove(customEffect.StatusEffect);
+            AccessTools.FieldRefAccess<ItemManager, HashSet<CustomStatusEffect>>("StatusEffects")(ItemManager.Instance).Remove(customEffect);
+            Destroy(customEffect.StatusEffect);
+        }
+        strainEffects.Clear();
+        patches?.UnpatchAll(patches.Id);
     }
 }
 

@@ -133,8 +133,8 @@ namespace Fitness
             // as child 0. Destroy would wait until the end of the frame.
             for (int i = itemPrefab.transform.childCount - 1; i >= 0;
                  --i) UnityEngine.Object.DestroyImmediate(itemPrefab.transform.GetChild(i).gameObject);
-            foreach (Collider collider in itemPrefab.GetComponents<Collider>())
-                UnityEngine.Object.DestroyImmediate(collider);
+            foreach (Collider existing in itemPrefab.GetComponents<Collider>())
+                UnityEngine.Object.DestroyImmediate(existing);
             // The first child is Valheim's required equipped attach object.
             // The second is the loot renderer.
             GameObject attach = new("attach_skin") { layer = itemPrefab.layer };

@@ -258,16 +258,19 @@ internal sealed class Treadmill : MonoBehaviour, Interactable, Hoverable {
 
   public string GetHoverText() {
     if (runner && IsTraining(runner)) {
-      return Localization.instance.Localize("Wooden treadmill\n[<color=yellow><b>$KEY_Use</b></color>] Stop training\nMove or jump to stop");
+      return Localization.instance.Localize("Wooden treadmill\n[<color=yellow><b>$KEY_Use</b></color>] Stop training\nMove or jump to stop") + Distance(runner);
     }
     if (HasOccupant()) {
-      return "Wooden treadmill\nIn use";
+      ZDOID occupant = view!.GetZDO().GetZDOID(UserKey);
+      return "Wooden treadmill\nIn use" + Distance(Player.GetAllPlayers().Find(player => player.GetZDOID() == occupant));
     }
     if (requestingPlayer) {
       return "Wooden treadmill\nWaiting for treadmill owner…";
     }
     return Localization.instance.Localize("Wooden treadmill\n[<color=yellow><b>$KEY_Use</b></color>] Train Run\nUses stamina; causes muscle strain");
   }
+
+  private static string Distance(Player? player) => player ? $"\nTreadmill distance: {RunDistance.Metres(player!):0} m" : "";
 
   public bool Interact(Humanoid user, bool hold, bool alt) {
     // A held key would toggle repeatedly, so only presses count.
@@ -538,6 +541,7 @@ internal sealed class Treadmill : MonoBehaviour, Interactable, Hoverable {
       StopTraining();
       return;
     }
+    RunDistance.Add(player, player.m_runSpeed * RunSpeedFactor(player), dt);
     // m_running stays true while training and is cleared in StopTraining.
     Running(player) = true;
     UpdateAttach(player);

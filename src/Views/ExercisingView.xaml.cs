@@ -72,9 +72,8 @@ namespace Fitness.Views
             if (cameraView.PreviewState == CameraState.Created || cameraView.PreviewState == CameraState.Captured)
             {    
                 cameraView.StartPreview();
-                // The handler is added again because OnDisappearing removes it. Initialize also
-                // adds it once, so the first appearance with a Created camera leaves two
-                // subscriptions.
+                // The handler is added only here, as OnDisappearing removes it with the preview, so
+                // each frame reaches the squat service once.
                 cameraView.Preview += DetectPreview;
             }
 
@@ -99,7 +98,6 @@ namespace Fitness.Views
             PlayingView.Relayout += OnPlayingViewRelayout;
             PauseView.Relayout += OnPlayingViewRelayout;
             PauseView.Hide();
-            cameraView.Preview += DetectPreview;
             screenActivityService = new ScreenInteractionService();
         }
 

@@ -1,0 +1,8 @@
+namespace Fitness.Models
+{
+    public enum ScreenInteractionState
+    {
+        Activated,
+        Deactivated
+    }
+}

@@ -1,0 +1,10 @@
+namespace Fitness.Models
+{
+    public enum WorkoutState
+    {
+        Loading,
+        Playing,
+        Paused,
+        OnHold
+    }
+}
