@@ -13,9 +13,9 @@ namespace Jotunn
 
 namespace Jotunn.Utils
 {
-    public enum CompatibilityLevel { NotEnforced, EveryoneMustHaveMod }
+    public enum CompatibilityLevel { EveryoneMustHaveMod }
 
-    public enum VersionStrictness { None, Major, Minor, Patch }
+    public enum VersionStrictness { Minor }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class NetworkCompatibilityAttribute : Attribute
@@ -106,8 +106,6 @@ namespace Jotunn.Entities
             var recipe = ScriptableObject.CreateInstance<Recipe>();
             recipe.name = "Recipe_" + name;
             recipe.m_item = ItemDrop;
-            recipe.m_amount = 1;
-            recipe.m_enabled = true;
             recipe.m_craftingStation = RequirementConfig.Station(itemConfig.CraftingStation);
             recipe.m_minStationLevel = itemConfig.MinStationLevel;
             recipe.m_resources = RequirementConfig.ToRequirements(itemConfig.Requirements);

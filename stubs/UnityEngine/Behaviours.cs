@@ -77,22 +77,12 @@ public class MonoBehaviour : Behaviour
 public class ScriptableObject : Object
 {
     public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-    public static ScriptableObject CreateInstance(Type type) => Create(type, true);
-
-    internal static ScriptableObject Create(Type type, bool awake)
+    public static ScriptableObject CreateInstance(Type type)
     {
         var instance = (ScriptableObject)Activator.CreateInstance(type, true);
-        if (awake)
-        {
-            instance.Created();
-        }
+        Frame.Send(instance, "Awake");
+        Frame.Send(instance, "OnEnable");
         return instance;
-    }
-
-    internal void Created()
-    {
-        Frame.Send(this, "Awake");
-        Frame.Send(this, "OnEnable");
     }
 
     internal override void Retire()

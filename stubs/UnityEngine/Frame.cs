@@ -59,7 +59,6 @@ public static class Frame
     {
         Time.deltaTime = Time.fixedDeltaTime = dt;
         Time.timeAsDouble += dt;
-        Time.frameCount++;
         inStep = true;
         try
         {
@@ -117,7 +116,6 @@ public static class Frame
         }
         Time.timeAsDouble = Time.deltaTime = 0f;
         Time.fixedDeltaTime = 0.02f;
-        Time.frameCount = 0;
         if (first != null)
         {
             ExceptionDispatchInfo.Capture(first).Throw();
@@ -131,12 +129,9 @@ public static class Time
     public static float time => (float)timeAsDouble;
     public static float deltaTime { get; internal set; }
     public static float fixedDeltaTime { get; internal set; } = 0.02f;
-    public static int frameCount { get; internal set; }
 }
 
 public static class Debug
 {
-    public static void Log(object message) => Console.WriteLine(message);
-    public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
     public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
 }

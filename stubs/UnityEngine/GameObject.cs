@@ -2,7 +2,6 @@
 // components with Unity's lookups and activation, no renderer or physics.
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 
 namespace UnityEngine;
 
@@ -12,10 +11,6 @@ public sealed class GameObject : Object
     internal bool m_Active = true;
     private readonly Transform m_Transform;
 
-    public GameObject() : this("New Game Object")
-    {
-    }
-
     public GameObject(string name)
     {
         this.name = name;
@@ -23,15 +18,6 @@ public sealed class GameObject : Object
         Frame.objects.Add(this);
     }
 
-    public GameObject(string name, params Type[] components) : this(name)
-    {
-        foreach (Type type in components)
-        {
-            AddComponent(type);
-        }
-    }
-
-    public GameObject gameObject => this;
     public Transform transform => m_Transform;
     public int layer { get; set; }
     public bool activeSelf => m_Active;
@@ -74,16 +60,6 @@ public sealed class GameObject : Object
 
     public Component AddComponent(Type componentType)
     {
-        foreach (RequireComponent require in componentType.GetCustomAttributes<RequireComponent>(true))
-        {
-            foreach (Type type in new[] { require.m_Type0, require.m_Type1, require.m_Type2 })
-            {
-                if (type != null && GetComponent(type) == null)
-                {
-                    AddComponent(type);
-                }
-            }
-        }
         Component component = Attach(componentType);
         (component as MonoBehaviour)?.Refresh();
         return component;
@@ -99,14 +75,6 @@ public sealed class GameObject : Object
             }
         }
         return default;
-    }
-
-    public Component GetComponent(Type type) => components.Find(type.IsInstanceOfType);
-
-    public bool TryGetComponent<T>(out T component)
-    {
-        component = GetComponent<T>();
-        return component != null;
     }
 
     public T[] GetComponents<T>()
@@ -233,9 +201,6 @@ public class Component : Object
     }
 
     public T GetComponent<T>() => m_GameObject.GetComponent<T>();
-    public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
-    public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
-    public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
     public T GetComponentInChildren<T>(bool includeInactive = false) => m_GameObject.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
     public T GetComponentInParent<T>(bool includeInactive = false) => m_GameObject.GetComponentInParent<T>(includeInactive);

@@ -21,21 +21,11 @@ public class Object
         set => m_Name = value;
     }
 
-    public HideFlags hideFlags { get; set; }
-    public int GetInstanceID() => id;
-    public override string ToString() => name;
     public static implicit operator bool(Object obj) => obj is not null && !obj.destroyed;
     public static bool operator ==(Object a, Object b) => !a && !b || ReferenceEquals(a, b) && a;
     public static bool operator !=(Object a, Object b) => !(a == b);
     public override bool Equals(object other) => ReferenceEquals(this, other);
     public override int GetHashCode() => id;
-
-    internal virtual Object Duplicate()
-    {
-        Object copy = (Object)MemberwiseClone();
-        copy.id = ++lastId;
-        return copy;
-    }
 
     internal void Kill()
     {
@@ -91,14 +81,10 @@ public class Object
         }
     }
 
-    public static T Instantiate<T>(T original) where T : Object => Clone(original, null, false, default, default);
     public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, false, default, default);
 
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
         Clone(original, null, true, position, rotation);
-
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-        Clone(original, parent, true, position, rotation);
 
     private static T Clone<T>(T original, Transform parent, bool placed, Vector3 position, Quaternion rotation) where T : Object
     {
@@ -106,19 +92,7 @@ public class Object
         {
             throw new ArgumentException("The Object you want to instantiate is null.");
         }
-        GameObject source = original as GameObject ?? (original as Component)?.gameObject;
-        if (source is null)
-        {
-            Object asset = original is ScriptableObject ? ScriptableObject.Create(original.GetType(), false) : original.Duplicate();
-            if (original is ScriptableObject)
-            {
-                CopyFields(original, asset, new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance));
-            }
-            asset.name = original.name + "(Clone)";
-            (asset as ScriptableObject)?.Created();
-            return (T)asset;
-        }
-
+        GameObject source = original as GameObject ?? ((Component)(Object)original).gameObject;
         var map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
         GameObject root = CopyTree(source, map);
         root.name = source.name + "(Clone)";

@@ -9,9 +9,7 @@ namespace UnityEngine;
 
 public enum TextureFormat
 {
-    RGB24 = 3,
-    RGBA32 = 4,
-    ARGB32 = 5
+    RGBA32 = 4
 }
 
 public enum TextureWrapMode
@@ -23,24 +21,13 @@ public enum TextureWrapMode
 public enum FilterMode
 {
     Point,
-    Bilinear,
-    Trilinear
+    Bilinear
 }
 
 public enum SpriteMeshType
 {
     FullRect,
     Tight
-}
-
-[Flags]
-public enum HideFlags
-{
-    None = 0,
-    HideInHierarchy = 1,
-    HideInInspector = 2,
-    DontSave = 52,
-    HideAndDontSave = 61
 }
 
 public sealed class Mesh : Object
@@ -154,8 +141,6 @@ public sealed class Mesh : Object
         }
     }
 
-    public int[] GetTriangles(int submesh) => Read(m_SubMeshes[submesh]);
-
     public void RecalculateBounds()
     {
         if (m_Vertices.Length == 0)
@@ -189,13 +174,6 @@ public sealed class Mesh : Object
     private T[] Channel<T>(T[] data) => data.Length == 0 || data.Length == m_Vertices.Length
         ? (T[])data.Clone()
         : throw new ArgumentException("The array needs the size of Mesh.vertices.");
-
-    internal override Object Duplicate()
-    {
-        var copy = (Mesh)base.Duplicate();
-        copy.m_SubMeshes = (int[][])m_SubMeshes.Clone();
-        return copy;
-    }
 
     private static void CheckCount(int count, IndexFormat format)
     {
@@ -357,44 +335,18 @@ public class Material : Object
         this.shader = shader;
     }
 
-    public Material(Material source)
-    {
-        name = source.name;
-        shader = source.shader;
-        textures = new Dictionary<string, Texture>(source.textures);
-        colors = new Dictionary<string, Color>(source.colors);
-        floats = new Dictionary<string, float>(source.floats);
-    }
-
     public Shader shader { get; set; }
-
-    public Texture mainTexture
-    {
-        get => GetTexture("_MainTex");
-        set => SetTexture("_MainTex", value);
-    }
-
-    public Color color
-    {
-        get => GetColor("_Color");
-        set => SetColor("_Color", value);
-    }
 
     public bool HasProperty(string name) => shader && shader.propertyNames.Contains(name);
     public void SetTexture(string name, Texture value) => textures[name] = value;
-    public Texture GetTexture(string name) => textures.TryGetValue(name, out Texture value) ? value : null;
     public void SetColor(string name, Color value) => colors[name] = value;
-    public Color GetColor(string name) => colors.TryGetValue(name, out Color value) ? value : default;
     public void SetFloat(string name, float value) => floats[name] = value;
-    public float GetFloat(string name) => floats.TryGetValue(name, out float value) ? value : 0f;
-    internal override Object Duplicate() => new Material(this);
 }
 
 public class Renderer : Component
 {
     [SerializeField]
     private Material[] m_Materials = Array.Empty<Material>();
-    private bool ownsMaterial;
 
     [field: SerializeField]
     public bool enabled { get; set; } = true;
@@ -402,32 +354,13 @@ public class Renderer : Component
     public Material[] sharedMaterials
     {
         get => (Material[])m_Materials.Clone();
-        set
-        {
-            m_Materials = (Material[])(value ?? Array.Empty<Material>()).Clone();
-            ownsMaterial = false;
-        }
+        set => m_Materials = (Material[])(value ?? Array.Empty<Material>()).Clone();
     }
 
     public Material sharedMaterial
     {
         get => m_Materials.Length > 0 ? m_Materials[0] : null;
         set => sharedMaterials = new[] { value };
-    }
-
-    public Material material
-    {
-        get
-        {
-            if (!ownsMaterial && sharedMaterial)
-            {
-                Material copy = new Material(sharedMaterial) { name = sharedMaterial.name + " (Instance)" };
-                m_Materials[0] = copy;
-                ownsMaterial = true;
-            }
-            return sharedMaterial;
-        }
-        set => sharedMaterial = value;
     }
 }
 
@@ -463,31 +396,10 @@ public class MeshFilter : Component
 {
     [SerializeField]
     private Mesh m_Mesh;
-    private bool ownsMesh;
 
     public Mesh sharedMesh
     {
         get => m_Mesh;
-        set
-        {
-            m_Mesh = value;
-            ownsMesh = false;
-        }
-    }
-
-    public Mesh mesh
-    {
-        get
-        {
-            if (!ownsMesh && sharedMesh)
-            {
-                Mesh copy = Instantiate(sharedMesh);
-                copy.name = sharedMesh.name + " Instance";
-                m_Mesh = copy;
-                ownsMesh = true;
-            }
-            return m_Mesh;
-        }
-        set => sharedMesh = value;
+        set => m_Mesh = value;
     }
 }

@@ -17,13 +17,8 @@ public class Transform : Component
     public Quaternion localRotation { get; set; } = Quaternion.identity;
     public Vector3 localScale { get; set; } = Vector3.one;
 
-    public Transform parent
-    {
-        get => m_Parent;
-        set => SetParent(value);
-    }
+    public Transform parent => m_Parent;
 
-    public Transform root => m_Parent is null ? this : m_Parent.root;
     public int childCount => children.Count;
 
     public Vector3 position
@@ -40,12 +35,9 @@ public class Transform : Component
 
     public Vector3 lossyScale => m_Parent is null ? localScale : Vector3.Scale(m_Parent.lossyScale, localScale);
     public Vector3 forward => rotation * Vector3.forward;
-    public Vector3 right => rotation * Vector3.right;
-    public Vector3 up => rotation * Vector3.up;
     public Vector3 TransformPoint(Vector3 position) => this.position + rotation * Vector3.Scale(lossyScale, position);
     public bool IsChildOf(Transform parent) => this == parent || m_Parent is not null && m_Parent.IsChildOf(parent);
     public Transform GetChild(int index) => children[index];
-    public int GetSiblingIndex() => m_Parent is null ? 0 : m_Parent.children.IndexOf(this);
 
     public void SetSiblingIndex(int index)
     {

@@ -68,7 +68,6 @@ public class Character : MonoBehaviour
     public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
     public void SetRun(bool run) => m_run = run;
     public bool IsRunning() => m_running;
-    public float GetHealth() => m_currentHealth;
     public bool IsDead() => m_currentHealth <= 0f;
 
     public void Damage(HitData hit)
@@ -117,7 +116,6 @@ public class Humanoid : Character
             default:
                 return false;
         }
-        item.m_equipped = true;
         SetupEquipment();
         return true;
     }
@@ -129,7 +127,6 @@ public class Humanoid : Character
         else if (item == m_legItem) m_legItem = null;
         else if (item == m_helmetItem) m_helmetItem = null;
         else return;
-        item.m_equipped = false;
         SetupEquipment();
     }
 
@@ -207,7 +204,6 @@ public class Player : Humanoid
 
     public static List<Player> GetAllPlayers() => s_players;
     public Skills GetSkills() => m_skills;
-    public float GetStamina() => m_stamina;
     public bool HaveStamina(float amount = 0f) => m_stamina > amount;
 
     /// <summary>
@@ -361,7 +357,6 @@ public class Skills : MonoBehaviour
     {
         public SkillType m_skill;
         public Sprite m_icon;
-        public string m_description = "";
         public float m_increseStep = 1f;
     }
 

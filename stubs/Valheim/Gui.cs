@@ -18,7 +18,7 @@ public class MessageHud : MonoBehaviour
 {
     public enum MessageType
     {
-        TopLeft = 1, Center = 2
+        Center = 2
     }
 
     public static MessageHud instance;

@@ -38,7 +38,7 @@ public class ItemDrop : MonoBehaviour
 
         public enum HelmetHairType
         {
-            Default, Hidden
+            Default
         }
 
         [Serializable]
@@ -69,9 +69,7 @@ public class ItemDrop : MonoBehaviour
         }
 
         public int m_stack = 1;
-        public int m_quality = 1;
         public int m_variant;
-        public bool m_equipped;
         public SharedData m_shared = new();
         public GameObject m_dropPrefab;
 
@@ -112,7 +110,6 @@ public class ItemDrop : MonoBehaviour
         ItemDrop drop = Instantiate(item.m_dropPrefab, position, rotation).GetComponent<ItemDrop>();
         drop.m_itemData = item.Clone();
         drop.m_itemData.m_stack = amount;
-        drop.m_itemData.m_equipped = false;
         drop.Save();
         return drop;
     }
@@ -318,9 +315,6 @@ public class ObjectDB : MonoBehaviour
     public GameObject GetItemPrefab(string name) => GetItemPrefab(name.GetStableHashCode());
     public GameObject GetItemPrefab(int hash) => m_itemByHash.TryGetValue(hash, out GameObject item) ? item : null;
     public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.Find(effect => effect && effect.NameHash() == nameHash);
-
-    public Recipe GetRecipe(ItemDrop.ItemData item) =>
-        m_recipes.Find(recipe => recipe && recipe.m_item && recipe.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
 }
 
 public class PieceTable : MonoBehaviour
@@ -352,7 +346,6 @@ public class Piece : MonoBehaviour
 
     public string m_name = "";
     public string m_description = "";
-    public Sprite m_icon;
     public PieceCategory m_category;
     public Requirement[] m_resources = new Requirement[0];
     public CraftingStation m_craftingStation;
@@ -367,8 +360,6 @@ public class Piece : MonoBehaviour
 public class Recipe : ScriptableObject
 {
     public ItemDrop m_item;
-    public int m_amount = 1;
-    public bool m_enabled = true;
     public CraftingStation m_craftingStation;
     public int m_minStationLevel = 1;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];

@@ -44,7 +44,6 @@ public class ZNet : MonoBehaviour
     /// <summary>The network clock follows the host's frame clock.</summary>
     public DateTime GetTime() => s_epoch.AddTicks((long)(Time.timeAsDouble * TimeSpan.TicksPerSecond));
     public long GetWorldUID() => m_worldUID;
-    public long GetUID() => LocalPeer;
 }
 
 public readonly struct ZDOID : IEquatable<ZDOID>
@@ -83,9 +82,9 @@ public class ZDOMan
 
     public static long GetSessionID() => s_sessionID;
 
-    public ZDO CreateNewZDO(Vector3 position, int prefabHash)
+    public ZDO CreateNewZDO()
     {
-        var zdo = new ZDO(new ZDOID(s_sessionID, m_nextUid++), prefabHash, position);
+        var zdo = new ZDO(new ZDOID(s_sessionID, m_nextUid++));
         zdo.SetOwner(s_sessionID);
         m_objectsByID[zdo.m_uid] = zdo;
         return zdo;
@@ -98,35 +97,26 @@ public class ZDOMan
 public class ZDO
 {
     public ZDOID m_uid;
-    internal readonly Vector3 m_position;
-    private readonly int m_prefab;
     private long m_owner;
     private readonly Dictionary<(Type, int), object> m_values = new();
 
-    internal ZDO(ZDOID uid, int prefab, Vector3 position)
+    internal ZDO(ZDOID uid)
     {
         m_uid = uid;
-        m_prefab = prefab;
-        m_position = position;
     }
 
     /// <summary>Rises on every write that changes a value.</summary>
     public uint DataRevision { get; private set; }
 
-    public int GetPrefab() => m_prefab;
     public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
     public long GetLong(int hash, long defaultValue = 0L) => Get(hash, defaultValue);
     public float GetFloat(int hash, float defaultValue = 0f) => Get(hash, defaultValue);
-    public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
-    public bool GetBool(int hash, bool defaultValue = false) => Get(hash, defaultValue ? 1 : 0) != 0;
     public void Set(int hash, int value) => Put(hash, value);
     public void Set(int hash, long value) => Put(hash, value);
     public void Set(int hash, float value) => Put(hash, value);
-    public void Set(int hash, string value) => Put(hash, value);
-    public void Set(int hash, bool value) => Put(hash, value ? 1 : 0);
     public ZDOID GetZDOID(KeyValuePair<int, int> hashPair) => new ZDOID(GetLong(hashPair.Key), (uint)GetLong(hashPair.Value));
 
     public void Set(KeyValuePair<int, int> hashPair, ZDOID id)
@@ -153,8 +143,6 @@ public class ZDO
 public class ZNetView : MonoBehaviour
 {
     public const long Everybody = 0L;
-    /// <summary>Host-only: the existing ZDO the next view binds to instead of creating its own.</summary>
-    public static ZDO s_useZDO;
     internal static readonly List<ZNetView> s_views = new();
     private readonly Dictionary<int, Action<long, object[]>> m_functions = new();
     private ZDO m_zdo;
@@ -168,14 +156,9 @@ public class ZNetView : MonoBehaviour
         if (!m_bound && gameObject.activeInHierarchy)
         {
             m_bound = true;
-            if (s_useZDO != null)
+            if (ZDOMan.instance != null)
             {
-                m_zdo = s_useZDO;
-                s_useZDO = null;
-            }
-            else if (ZDOMan.instance != null)
-            {
-                m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, ZNetScene.GetPrefabName(gameObject).GetStableHashCode());
+                m_zdo = ZDOMan.instance.CreateNewZDO();
             }
             s_views.Add(this);
         }
@@ -234,10 +217,6 @@ public class ZNetView : MonoBehaviour
         if (m_zdo != null && m_zdo.IsOwner() && ZDOMan.instance != null)
         {
             ZDOMan.instance.DestroyZDO(m_zdo);
-            foreach (ZNetView view in s_views)
-            {
-                if (view.m_zdo == m_zdo) view.m_zdo = null;
-            }
         }
         m_zdo = null;
     }
@@ -268,22 +247,6 @@ public class ZNetScene : MonoBehaviour
 
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject prefab) ? prefab : null;
-
-    /// <summary>Host-only: another peer's view of an existing ZDO, bound to it without owning it.</summary>
-    public GameObject CreateObject(ZDO zdo)
-    {
-        GameObject prefab = GetPrefab(zdo.GetPrefab());
-        if (!prefab) return null;
-        ZNetView.s_useZDO = zdo;
-        try
-        {
-            return Instantiate(prefab, zdo.m_position, Quaternion.identity);
-        }
-        finally
-        {
-            ZNetView.s_useZDO = null;
-        }
-    }
 }
 
 public static class ZDOVars
@@ -315,14 +278,10 @@ public class ZPackage
 
     public void Write(string data) => m_writer.Write(data ?? "");
     public void Write(int data) => m_writer.Write(data);
-    public void Write(long data) => m_writer.Write(data);
     public void Write(float data) => m_writer.Write(data);
-    public void Write(bool data) => m_writer.Write(data);
     public string ReadString() => m_reader.ReadString();
     public int ReadInt() => m_reader.ReadInt32();
-    public long ReadLong() => m_reader.ReadInt64();
     public float ReadSingle() => m_reader.ReadSingle();
-    public bool ReadBool() => m_reader.ReadBoolean();
 
     public byte[] GetArray()
     {
@@ -344,6 +303,4 @@ public class ZSyncAnimation : MonoBehaviour
     public static int GetHash(string name) => name.GetStableHashCode();
     public void SetFloat(int hash, float value) => m_floats[hash] = value;
     public void SetBool(int hash, bool value) => m_bools[hash] = value;
-    public float GetFloat(int hash) => m_floats.TryGetValue(hash, out float value) ? value : 0f;
-    public bool GetBool(int hash) => m_bools.TryGetValue(hash, out bool value) && value;
 }

@@ -91,7 +91,6 @@ public static class VanillaGame
         s_main = s_prefabs = null;
         Player.m_localPlayer = null;
         ZDOMan.instance = null;
-        ZNetView.s_useZDO = null;
         ZDOMan.s_sessionID = ZNet.LocalPeer;
     }
 
@@ -169,7 +168,7 @@ public static class VanillaGame
     private static GameObject PlayerPrefab(Material skin)
     {
         GameObject go = Prefab("Player", typeof(Player), typeof(Skills), typeof(VisEquipment), typeof(ZNetView), typeof(ZSyncAnimation), typeof(ZSyncTransform));
-        go.GetComponent<Skills>().m_skills.Add(new Skills.SkillDef { m_skill = Skills.SkillType.Run, m_icon = Icon("RunSkill"), m_description = "Run faster and longer." });
+        go.GetComponent<Skills>().m_skills.Add(new Skills.SkillDef { m_skill = Skills.SkillType.Run, m_icon = Icon("RunSkill") });
         GameObject visual = Child(go, "Visual");
         visual.transform.localRotation = Quaternion.Euler(-90f, 0f, 0f);
         visual.transform.localScale = Vector3.one * 100f;
