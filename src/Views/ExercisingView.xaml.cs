@@ -110,9 +110,9 @@ namespace Fitness.Views
                 return;
             }
 
-            // Any earlier animation is cancelled before the new state starts, and the later checks
-            // look only at this new source. A fast pause then resume therefore won't apply an old
-            // final layout on top of the new one.
+            // Any earlier animation is cancelled before the new state starts, and each task checks
+            // the token of the source it started with. A fast pause then resume therefore won't
+            // apply an old final layout on top of the new one.
             source?.Cancel();
             source?.Dispose();
             source = new CancellationTokenSource();
@@ -128,7 +128,7 @@ namespace Fitness.Views
             {
                 case WorkoutState.Loading:
                     // These Execute tasks are not awaited. Each one carries on by itself and
-                    // checks the shared source for cancellation after its await.
+                    // checks its own token for cancellation after its await.
                     ExecuteLoadingState(oldState);
                     break;
                 case WorkoutState.Playing:
@@ -150,6 +150,7 @@ namespace Fitness.Views
 
         private async Task ExecuteLoadingState(WorkoutState oldState)
         {
+            var token = source.Token;
             Preview.Stop();
             LoadingView.Show();
 
@@ -165,7 +166,7 @@ namespace Fitness.Views
                     PlayingView.Show();
                     // Snap to the exact final layout only if no newer state change cancelled this
                     // source during the animation.
-                    if (!source.IsCancellationRequested)
+                    if (!token.IsCancellationRequested)
                     {
                         SetPositionAndSize(WorkoutState.Playing);
                     }
@@ -182,6 +183,7 @@ namespace Fitness.Views
 
         private async Task ExecutePlayingState(WorkoutState oldState)
         {
+            var token = source.Token;
             switch (oldState)
             {
                 case WorkoutState.Loading:
@@ -195,7 +197,7 @@ namespace Fitness.Views
                     await Task.WhenAll(PreviewIntoPlaying, PlayingIntoPreview, OverlayIntoPlaying, PlayingIntoOverlay);
                     PauseView.Hide();
                     PlayingView.Show();
-                    if (!source.IsCancellationRequested)
+                    if (!token.IsCancellationRequested)
                     {
                         SetPositionAndSize(WorkoutState.Playing);
                         // The squat session is started only after the view is back in the play
@@ -208,8 +210,11 @@ namespace Fitness.Views
                     break;
             }
 
-            // Playback resumes even when the transition was cancelled.
-            Preview.Play();
+            // Playback resumes unless a newer state cancelled the transition.
+            if (!token.IsCancellationRequested)
+            {
+                Preview.Play();
+            }
         }
 
         private void ExecuteOnHoldState(WorkoutState oldState)
@@ -228,6 +233,7 @@ namespace Fitness.Views
 
         private async Task ExecutePausedState(WorkoutState oldState)
         {
+            var token = source.Token;
             switch (oldState)
             {
                 case WorkoutState.Playing:
@@ -240,7 +246,7 @@ namespace Fitness.Views
                     var (PreviewIntoPausing, PausingIntoPreview) = Animate(Preview, playing.Playng, pause.Playng, source.Token);
                     var (OverlayIntoPausing, PausingIntoOverlay) = Animate(cameraOverlayView, playing.Paused, pause.Paused, source.Token);
                     await Task.WhenAll(PreviewIntoPausing, PausingIntoPreview, OverlayIntoPausing, PausingIntoOverlay);
-                    if (!source.IsCancellationRequested)
+                    if (!token.IsCancellationRequested)
                     {
                         SetPositionAndSize(WorkoutState.Paused);
                     }

@@ -19,10 +19,12 @@ namespace Tizen.NUI
         internal readonly List<Timer> Timers = new List<Timer>();
         internal readonly List<Animation> Animations = new List<Animation>();
 
+        private readonly MainLoopContext mainLoop = new MainLoopContext();
+
         public Window()
         {
             Instance = this;
-            SynchronizationContext.SetSynchronizationContext(new MainLoopContext());
+            SynchronizationContext.SetSynchronizationContext(mainLoop);
         }
 
         public event EventHandler<KeyEventArgs> KeyEvent;
@@ -67,6 +69,7 @@ namespace Tizen.NUI
                 Array.ForEach(views.ToArray(), view => view.Layout());
                 Array.ForEach(Timers.ToArray(), timer => timer.Step(Time));
                 Array.ForEach(Animations.ToArray(), animation => animation.Step(Time));
+                mainLoop.RunPosted();
             }
             while (Time < end);
         }
@@ -81,11 +84,22 @@ namespace Tizen.NUI
         }
 
         /// <summary>
-        /// NUI's main-loop context: the stand-in has one thread, so posted work runs at once.
+        /// NUI's main-loop context: posted work, such as an await's continuation, waits in a queue and
+        /// runs at the end of the frame, after the code that posted it has returned.
         /// </summary>
         private sealed class MainLoopContext : SynchronizationContext
         {
-            public override void Post(SendOrPostCallback d, object state) => d(state);
+            private readonly Queue<(SendOrPostCallback, object)> posted = new Queue<(SendOrPostCallback, object)>();
+
+            public override void Post(SendOrPostCallback d, object state) => posted.Enqueue((d, state));
+
+            internal void RunPosted()
+            {
+                while (posted.TryDequeue(out var work))
+                {
+                    work.Item1(work.Item2);
+                }
+            }
         }
     }
 

@@ -60,6 +60,22 @@ namespace Fitness.Tests
         }
 
         [Fact]
+        public void PauseDuringResumeAnimationKeepsSessionAndVideoStopped()
+        {
+            Show(0, LoadingView.LoadingTime);
+            viewModel.State = WorkoutState.Paused;
+            window.Advance(500);
+            viewModel.State = WorkoutState.Playing;
+            window.Advance(250);
+            viewModel.State = WorkoutState.Paused;
+            window.Advance(0);
+            Assert.Equal((false, PlayerState.Paused), (viewModel.SquatService.IsStarted, Video.State));
+            window.Advance(500);
+            AssertInSlotsOf("PauseView", 0.5f);
+            Assert.Equal((false, PlayerState.Paused), (viewModel.SquatService.IsStarted, Video.State));
+        }
+
+        [Fact]
         public void StateChangeBeforeFirstLayoutIsIgnored()
         {
             Show();
