@@ -11,22 +11,22 @@ namespace Fitness.Views
         /// </summary>
         private const float DpPixelDivider = 1.48125f;
 
-        public static int DpToPixels(int pixels)
+        public static int DpToPixels(int dp)
         {
             // Halves round away from zero, so 2.5 gives 3 and -2.5 gives -3, not banker's
             // rounding.
-            return (int)Math.Round(DpTypeConverter.Instance.ConvertToPixel(pixels / DpPixelDivider), MidpointRounding.AwayFromZero);
+            return (int)Math.Round(DpTypeConverter.Instance.ConvertToPixel(dp / DpPixelDivider), MidpointRounding.AwayFromZero);
         }
 
-        public static ushort DpToPixels(ushort pixels)
+        public static ushort DpToPixels(ushort dp)
         {
-            return (ushort)Math.Round(DpTypeConverter.Instance.ConvertToPixel(pixels / DpPixelDivider), MidpointRounding.AwayFromZero);
+            return (ushort)Math.Round(DpTypeConverter.Instance.ConvertToPixel(dp / DpPixelDivider), MidpointRounding.AwayFromZero);
         }
 
-        public static float DpToPixels(float pixels)
+        public static float DpToPixels(float dp)
         {
             // Left unrounded so fractional pixels survive.
-            return (float)DpTypeConverter.Instance.ConvertToPixel(pixels / DpPixelDivider);
+            return (float)DpTypeConverter.Instance.ConvertToPixel(dp / DpPixelDivider);
         }
 
         public static Size2D DpToPixels(Size2D size)

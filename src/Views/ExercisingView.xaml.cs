@@ -37,8 +37,8 @@ namespace Fitness.Views
         private ScreenInteractionService screenActivityService;
         private CancellationTokenSource source;
         private bool isInitialized = false;
-        private (Coordinates Playng, Coordinates Paused) playing;
-        private (Coordinates Playng, Coordinates Paused) pause;
+        private (Coordinates Preview, Coordinates Camera) playing;
+        private (Coordinates Preview, Coordinates Camera) pause;
 
         public ExercisingView()
         {
@@ -159,9 +159,9 @@ namespace Fitness.Views
                 case WorkoutState.OnHold:
                     break;
                 case WorkoutState.Paused:
-                    var (PreviewIntoPlaying, PlayingIntoPreview) = Animate(Preview, pause.Playng, playing.Playng, source.Token);
-                    var (OverlayIntoPlaying, PlayingIntoOverlay) = Animate(cameraOverlayView, pause.Paused, playing.Paused, source.Token);
-                    await Task.WhenAll(PreviewIntoPlaying, PlayingIntoPreview, OverlayIntoPlaying, PlayingIntoOverlay);
+                    var (previewScale, previewPosition) = Animate(Preview, pause.Preview, playing.Preview, token);
+                    var (overlayScale, overlayPosition) = Animate(cameraOverlayView, pause.Camera, playing.Camera, token);
+                    await Task.WhenAll(previewScale, previewPosition, overlayScale, overlayPosition);
                     PauseView.Hide();
                     PlayingView.Show();
                     // Snap to the exact final layout only if no newer state change cancelled this
@@ -192,9 +192,9 @@ namespace Fitness.Views
                     StartWorkout();
                     break;
                 case WorkoutState.Paused:
-                    var (PreviewIntoPlaying, PlayingIntoPreview) = Animate(Preview, pause.Playng, playing.Playng, source.Token);
-                    var (OverlayIntoPlaying, PlayingIntoOverlay) = Animate(cameraOverlayView, pause.Paused, playing.Paused, source.Token);
-                    await Task.WhenAll(PreviewIntoPlaying, PlayingIntoPreview, OverlayIntoPlaying, PlayingIntoOverlay);
+                    var (previewScale, previewPosition) = Animate(Preview, pause.Preview, playing.Preview, token);
+                    var (overlayScale, overlayPosition) = Animate(cameraOverlayView, pause.Camera, playing.Camera, token);
+                    await Task.WhenAll(previewScale, previewPosition, overlayScale, overlayPosition);
                     PauseView.Hide();
                     PlayingView.Show();
                     if (!token.IsCancellationRequested)
@@ -243,9 +243,9 @@ namespace Fitness.Views
                     // The session is stopped before the animation starts, so no squats are counted
                     // while the views move.
                     StopWorkout();
-                    var (PreviewIntoPausing, PausingIntoPreview) = Animate(Preview, playing.Playng, pause.Playng, source.Token);
-                    var (OverlayIntoPausing, PausingIntoOverlay) = Animate(cameraOverlayView, playing.Paused, pause.Paused, source.Token);
-                    await Task.WhenAll(PreviewIntoPausing, PausingIntoPreview, OverlayIntoPausing, PausingIntoOverlay);
+                    var (previewScale, previewPosition) = Animate(Preview, playing.Preview, pause.Preview, token);
+                    var (overlayScale, overlayPosition) = Animate(cameraOverlayView, playing.Camera, pause.Camera, token);
+                    await Task.WhenAll(previewScale, previewPosition, overlayScale, overlayPosition);
                     if (!token.IsCancellationRequested)
                     {
                         SetPositionAndSize(WorkoutState.Paused);
@@ -292,26 +292,26 @@ namespace Fitness.Views
 
         private void SetPositionAndSize()
         {
-            playing.Paused = new Coordinates
+            playing.Camera = new Coordinates
             {
                 Position = GetPosition(PlayingView.CameraStub),
                 Size = PlayingView.CameraStub.Size,
                 Scale = 1f
             };
-            playing.Playng = new Coordinates
+            playing.Preview = new Coordinates
             {
                 Position = GetPosition(PlayingView.PreviewStub),
                 Size = PlayingView.PreviewStub.Size,
                 Scale = 1f
             };
 
-            pause.Paused = new Coordinates
+            pause.Camera = new Coordinates
             {
                 Position = GetPosition(PauseView.CameraStub),
                 Size = PauseView.CameraStub.Size,
                 Scale = 1f
             };
-            pause.Playng = new Coordinates
+            pause.Preview = new Coordinates
             {
                 Position = GetPosition(PauseView.PreviewStub),
                 Size = PauseView.PreviewStub.Size,
@@ -322,8 +322,8 @@ namespace Fitness.Views
             // pause slot by scaling alone. For example, a 300-wide pause stub over a 600-wide play
             // stub gives a scale of 0.5. A zero-width play stub gives a divide by zero, so the
             // first layout must have produced a real width.
-            pause.Paused.Scale = pause.Paused.Size.Width / playing.Paused.Size.Width;
-            pause.Playng.Scale = pause.Playng.Size.Width / playing.Playng.Size.Width;
+            pause.Camera.Scale = pause.Camera.Size.Width / playing.Camera.Size.Width;
+            pause.Preview.Scale = pause.Preview.Size.Width / playing.Preview.Size.Width;
 
             // Apply the layout for the current state right away, so a relayout that happens while
             // paused keeps the views in the pause slots.
@@ -334,32 +334,32 @@ namespace Fitness.Views
         {
             // The sizes always stay at the play slot dimensions. The pause layout is reached by
             // scale, never by resizing, which keeps it consistent with the Animate path.
-            cameraOverlayView.Size = playing.Paused.Size;
-            Preview.Size = playing.Playng.Size;
+            cameraOverlayView.Size = playing.Camera.Size;
+            Preview.Size = playing.Preview.Size;
 
             switch (state)
             {
                 case WorkoutState.Paused:
-                    cameraOverlayView.Position = pause.Paused.Position;
+                    cameraOverlayView.Position = pause.Camera.Position;
                     // Zero pivot to match the scale that Animate applies, so the scaled view lines
                     // up with the top-left corner of the pause stub.
                     cameraOverlayView.PivotPoint = new Position(default, default, default);
-                    cameraOverlayView.ScaleX = pause.Paused.Size.Width / playing.Paused.Size.Width;
-                    cameraOverlayView.ScaleY = pause.Paused.Size.Height / playing.Paused.Size.Height;
-                    Preview.Position = pause.Playng.Position;
+                    cameraOverlayView.ScaleX = pause.Camera.Size.Width / playing.Camera.Size.Width;
+                    cameraOverlayView.ScaleY = pause.Camera.Size.Height / playing.Camera.Size.Height;
+                    Preview.Position = pause.Preview.Position;
                     Preview.PivotPoint = new Position(default, default, default);
-                    Preview.ScaleX = pause.Playng.Size.Width / playing.Playng.Size.Width;
-                    Preview.ScaleY = pause.Playng.Size.Height / playing.Playng.Size.Height;
+                    Preview.ScaleX = pause.Preview.Size.Width / playing.Preview.Size.Width;
+                    Preview.ScaleY = pause.Preview.Size.Height / playing.Preview.Size.Height;
                     PlayingView.Hide();
                     PauseView.Show();
                     break;
                 case WorkoutState.Loading:
                 case WorkoutState.Playing:
-                    cameraOverlayView.Position = playing.Paused.Position;
+                    cameraOverlayView.Position = playing.Camera.Position;
                     cameraOverlayView.PivotPoint = new Position(default, default, default);
                     cameraOverlayView.ScaleX = 1;
                     cameraOverlayView.ScaleY = 1;
-                    Preview.Position = playing.Playng.Position;
+                    Preview.Position = playing.Preview.Position;
                     Preview.PivotPoint = new Position(default, default, default);
                     Preview.ScaleX = 1;
                     Preview.ScaleY = 1;
@@ -386,14 +386,14 @@ namespace Fitness.Views
             // SetPositionAndSize later applies separate X and Y ratios once the animation is done.
             changedScale.AnimateTo(view, nameof(view.ScaleX), endScale, new AlphaFunction(AlphaFunction.BuiltinFunctions.Linear));
             changedScale.AnimateTo(view, nameof(view.ScaleY), endScale, new AlphaFunction(AlphaFunction.BuiltinFunctions.Linear));
-            var songPlacementAnimation = new KeyFrames();
+            var positionFrames = new KeyFrames();
             // The animation starts from the view's current position, not from the from
             // coordinates, so an animation that was cut short resumes from wherever the view
             // stopped.
-            songPlacementAnimation.Add(0, view.Position);
-            songPlacementAnimation.Add(1, to.Position);
+            positionFrames.Add(0, view.Position);
+            positionFrames.Add(1, to.Position);
             var changeLocation = new Animation(TransitionTime);
-            changeLocation.AnimateBetween(view, nameof(view.Position), songPlacementAnimation, Animation.Interpolation.Linear);
+            changeLocation.AnimateBetween(view, nameof(view.Position), positionFrames, Animation.Interpolation.Linear);
             return (changedScale.PlayAndDispose(token), changeLocation.PlayAndDispose(token));
         }
 

@@ -10,9 +10,9 @@ namespace Fitness.Views
         /// </summary>
         private const float SpPixelDivider = 1.48125f;
 
-        public static ushort SpToPixels(ushort pixels)
+        public static ushort SpToPixels(ushort sp)
         {
-            return (ushort)Math.Round(SpTypeConverter.Instance.ConvertToPixel(pixels / SpPixelDivider), MidpointRounding.AwayFromZero);
+            return (ushort)Math.Round(SpTypeConverter.Instance.ConvertToPixel(sp / SpPixelDivider), MidpointRounding.AwayFromZero);
         }
     }
 }
