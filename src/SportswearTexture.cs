@@ -11,7 +11,7 @@ namespace Fitness
         // Each pigment owns five consecutive palette shades.
         private enum Pigment { Teal, Pink, Purple, Cream, Ink }
         // One palette per style, five shades per pigment from darkest to lightest.
-        private static readonly UnityEngine.Color32[][] pigments =
+        private static readonly UnityEngine.Color32[][] palettes =
         {
             new UnityEngine.Color32[] { Rgb(24, 81, 84), Rgb(28, 128, 123), Rgb(40, 169, 153), Rgb(73, 189, 164), Rgb(116, 205, 179), Rgb(115, 43, 84), Rgb(167, 57, 108), Rgb(218, 79, 139), Rgb(232, 108, 157), Rgb(240, 140, 174), Rgb(55, 40, 79), Rgb(85, 57, 114), Rgb(119, 77, 154), Rgb(143, 102, 173), Rgb(165, 132, 187), Rgb(141, 122, 93), Rgb(177, 155, 118), Rgb(210, 192, 151), Rgb(229, 213, 173), Rgb(240, 227, 194), Rgb(29, 29, 38), Rgb(41, 39, 49), Rgb(53, 48, 60), Rgb(69, 62, 73), Rgb(89, 79, 88) },
             new UnityEngine.Color32[] { Rgb(117, 51, 28), Rgb(163, 73, 32), Rgb(213, 105, 43), Rgb(233, 140, 69), Rgb(245, 174, 104), Rgb(118, 39, 75), Rgb(167, 53, 100), Rgb(216, 76, 132), Rgb(234, 108, 154), Rgb(244, 141, 179), Rgb(32, 25, 53), Rgb(49, 34, 75), Rgb(70, 46, 101), Rgb(94, 69, 126), Rgb(122, 98, 151), Rgb(141, 122, 93), Rgb(177, 155, 118), Rgb(210, 192, 151), Rgb(229, 213, 173), Rgb(240, 227, 194), Rgb(29, 25, 36), Rgb(41, 34, 47), Rgb(55, 44, 60), Rgb(72, 58, 75), Rgb(91, 75, 91) },
@@ -37,9 +37,8 @@ namespace Fitness
         internal UnityEngine.Texture2D[] Create(SportswearPiece piece, bool female)
         {
             byte[] pixels = new byte[Size * Size];
-            // Holds 0 for unpainted texels, or 1 or 2 for painted ones. The literal 256 must stay
-            // equal to Size, as must the 255 clamps below.
-            byte[] coverage = new byte[256 * 256];
+            // Holds 0 for unpainted texels, or 1 or 2 for painted ones.
+            byte[] coverage = new byte[Size * Size];
             // Texels that no garment triangle reaches and that padding cannot fill keep this base
             // pigment at shade 2.
             byte fill = Colour(BasePigment(piece, female), 2);
@@ -55,10 +54,10 @@ namespace Fitness
                 // keeps only texels whose centre lies in the UV bounds: a minimum of 3.7 gives
                 // ceil(3.2) = 4, whose centre is 4.5.
                 int minX = Mathf.Max(0, Mathf.CeilToInt(Mathf.Min(p.x, Mathf.Min(q.x, r.x)) - 0.5f));
-                int maxX = Mathf.Min(255, Mathf.FloorToInt(Mathf.Max(p.x, Mathf.Max(q.x, r.x)) - 0.5f));
+                int maxX = Mathf.Min(Size - 1, Mathf.FloorToInt(Mathf.Max(p.x, Mathf.Max(q.x, r.x)) - 0.5f));
                 int minY = Mathf.Max(0, Mathf.CeilToInt(Mathf.Min(p.y, Mathf.Min(q.y, r.y)) - 0.5f));
-                int maxY = Mathf.Min(255, Mathf.FloorToInt(Mathf.Max(p.y, Mathf.Max(q.y, r.y)) - 0.5f));
-                UnityEngine.Vector3 V0 = vertices[a], V1 = vertices[b], V2 = vertices[c];
+                int maxY = Mathf.Min(Size - 1, Mathf.FloorToInt(Mathf.Max(p.y, Mathf.Max(q.y, r.y)) - 0.5f));
+                UnityEngine.Vector3 v0 = vertices[a], v1 = vertices[b], v2 = vertices[c];
                 for (int y = minY; y <= maxY; y++) for (int x = minX; x <= maxX; x++)
                 {
                     UnityEngine.Vector2 point = new UnityEngine.Vector2(x + 0.5f, y + 0.5f);
@@ -68,7 +67,7 @@ namespace Fitness
                     // The small negative tolerance keeps texels whose centre lies exactly on a
                     // shared edge, so neither neighbouring triangle leaves a gap.
                     if (w0 < -0.00001f || w1 < -0.00001f || w2 < -0.00001f) continue;
-                    UnityEngine.Vector3 bodyPoint = V0 * w0 + V1 * w1 + V2 * w2;
+                    UnityEngine.Vector3 bodyPoint = v0 * w0 + v1 * w1 + v2 * w2;
                     float envelope = GarmentDistance(bodyPoint, piece, female);
                     if (envelope < -0.04f) continue;
                     // Coverage 2 marks texels inside the garment or within 0.015 of its edge.
@@ -89,8 +88,8 @@ namespace Fitness
                 }
             }
             PadIslands(pixels, coverage);
-            // Three maps, one for each palette row in pigments.
-            UnityEngine.Texture2D[] maps = new UnityEngine.Texture2D[3];
+            // Three maps, one for each palette row in palettes.
+            UnityEngine.Texture2D[] maps = new UnityEngine.Texture2D[palettes.Length];
             UnityEngine.Color32[] expanded = new UnityEngine.Color32[pixels.Length];
             // If any texture fails, the ones already made are destroyed before the exception is
             // rethrown, so callers never receive a partial set.
@@ -98,8 +97,8 @@ namespace Fitness
             {
                 for (int m = 0; m < maps.Length; m++)
                 {
-                    UnityEngine.Color32[] map = pigments[m];
-                    for (int i = 0; i < pixels.Length; i++) expanded[i] = map[pixels[i]];
+                    UnityEngine.Color32[] palette = palettes[m];
+                    for (int i = 0; i < pixels.Length; i++) expanded[i] = palette[pixels[i]];
                     UnityEngine.Texture2D texture = maps[m] = new UnityEngine.Texture2D(Size, Size, UnityEngine.TextureFormat.RGBA32, false)
                     { name = $"Fitness_Painted_{piece}_{(female ? "Female_" : "Male_")}{SportswearStyles.Name(m)}", filterMode = UnityEngine.FilterMode.Point, wrapMode = UnityEngine.TextureWrapMode.Clamp, anisoLevel = 0 };
                     // No mipmaps are built, and the CPU copy is released, so the texture cannot be
@@ -164,9 +163,9 @@ namespace Fitness
             // paints the upper band and the rest paints the lower one.
             if (p.z > 0.700f)
             {
-                float grazing = side - 0.139f;
+                float stripe = side - 0.139f;
                 // Side stripe on the upper legs.
-                if (grazing > 0f) { pigment = Pigment.Teal; if (p.y < -0.005f && p.y > -0.040f) pigment = Pigment.Pink; if (p.y > 0.055f) shade--; }
+                if (stripe > 0f) { pigment = Pigment.Teal; if (p.y < -0.005f && p.y > -0.040f) pigment = Pigment.Pink; if (p.y > 0.055f) shade--; }
                 // Cream hem, then a teal and purple waistband.
                 float elastic = p.z - 0.815f;
                 if (elastic < 0.026f) { pigment = Pigment.Cream; shade = elastic < 0.010f ? 1 : 2; }
@@ -328,15 +327,15 @@ namespace Fitness
             {
                 int destination = y * Size + x; if (coverage[destination] != 0) continue;
                 int source = -1; int best = 9999;
-                for (int distance = -2; distance <= 2; distance++)
+                for (int distanceY = -2; distanceY <= 2; distanceY++)
                 {
                     // The uint cast rejects both negative rows and rows at or beyond Size in a
                     // single comparison.
-                    int sampleY = y + distance; if ((uint)sampleY >= Size) continue;
+                    int sampleY = y + distanceY; if ((uint)sampleY >= Size) continue;
                     for (int distanceX = -2; distanceX <= 2; distanceX++)
                     {
                         int sampleX = x + distanceX; if ((uint)sampleX >= Size) continue;
-                        int square = distanceX * distanceX + distance * distance;
+                        int square = distanceX * distanceX + distanceY * distanceY;
                         // Ties keep the earlier candidate in scan order, lower rows first and then
                         // lower columns. The best possible square is 8, so the 9999 start always
                         // loses to any covered texel.

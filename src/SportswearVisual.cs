@@ -23,8 +23,8 @@ namespace Fitness
         /// <summary>
         /// 2 models × 5 pieces × 3 styles gives 30 slots.
         /// </summary>
-        private static readonly Material[][] materialSets = new Material[2 * 5 * 3][];
-        private static readonly Texture2D[] clothTextures = new Texture2D[2 * 5 * 3];
+        private static readonly Material[][] materialSets = new Material[2 * 5 * SportswearStyles.Count][];
+        private static readonly Texture2D[] clothTextures = new Texture2D[2 * 5 * SportswearStyles.Count];
         [SerializeField] private SportswearPiece piece;
         [SerializeField] private bool dropped;
         [SerializeField] private Renderer target;
@@ -100,14 +100,14 @@ namespace Fitness
                     {
                         meshes[model, piece] = MakeGarment(pattern, (SportswearPiece)piece, model == 1);
                         Texture2D[] variants = texture.Create((SportswearPiece)piece, model == 1);
-                        for (int style = 0; style < 3; ++style)
-                            clothTextures[(model * 5 + piece) * 3 + style] = variants[style];
-                        for (int style = 0; style < 3; ++style)
+                        for (int style = 0; style < SportswearStyles.Count; ++style)
+                            clothTextures[(model * 5 + piece) * SportswearStyles.Count + style] = variants[style];
+                        for (int style = 0; style < SportswearStyles.Count; ++style)
                         {
                             // Slot layout is (model * 5 + piece) * 3 + style, so model 1, piece 2,
                             // style 1 is slot 22. Configure, BindVisual and SelectModel index the
                             // same way.
-                            int set = (model * 5 + piece) * 3 + style;
+                            int set = (model * 5 + piece) * SportswearStyles.Count + style;
                             materialSets[set] = MakeMaterial(deerHide.shader, clothTextures[set]);
                         }
                     }
@@ -143,7 +143,7 @@ namespace Fitness
             var attachedSkin = attach.AddComponent<SkinnedMeshRenderer>();
             attachedSkin.bones = templateBones; attachedSkin.rootBone = templateRoot;
             attachedSkin.sharedMesh = meshes[0, (int)garment];
-            attachedSkin.sharedMaterials = materialSets[(int)garment * 3];
+            attachedSkin.sharedMaterials = materialSets[(int)garment * SportswearStyles.Count];
             // Bounds come from the bind-pose mesh padded by 0.025, since recalculated bounds are
             // not used.
             attachedSkin.updateWhenOffscreen = true;
@@ -156,7 +156,7 @@ namespace Fitness
             var mesh = meshes[0, (int)garment];
             dropped.AddComponent<MeshFilter>().sharedMesh = mesh;
             var garmentRenderer = dropped.AddComponent<MeshRenderer>();
-            garmentRenderer.sharedMaterials = materialSets[(int)garment * 3];
+            garmentRenderer.sharedMaterials = materialSets[(int)garment * SportswearStyles.Count];
             var droppedVisual = dropped.AddComponent<SportswearVisual>(); droppedVisual.piece = garment; droppedVisual.dropped = true; droppedVisual.target = garmentRenderer;
 
             Quaternion pitch = Quaternion.Euler(-90f, 0f, -12f);
@@ -222,7 +222,7 @@ namespace Fitness
                 {
                     var filter = target.GetComponent<MeshFilter>();
                     filter.sharedMesh = meshes[0, (int)piece];
-                    target.sharedMaterials = materialSets[(int)piece * 3 + variant];
+                    target.sharedMaterials = materialSets[(int)piece * SportswearStyles.Count + variant];
                     model = 0; boundVariant = variant;
                 }
                 target.enabled = true; return;
@@ -260,7 +260,7 @@ namespace Fitness
                 target.sharedMesh = meshes[selected, (int)piece];
                 target.localBounds = ExpandedBounds(target.sharedMesh.bounds);
             }
-            target.sharedMaterials = materialSets[(selected * 5 + (int)piece) * 3 + variant];
+            target.sharedMaterials = materialSets[(selected * 5 + (int)piece) * SportswearStyles.Count + variant];
             target.enabled = true; model = selected; boundVariant = variant;
         }
         private void OnDestroy() => instances.Remove(this);
@@ -342,9 +342,9 @@ namespace Fitness
         /// </summary>
         private static float TankWidth(Vector3 p)
         {
-            float lower = .235f - .28f * Mathf.Max(0f, p.z - 1.48f);
-            float middley = .235f - .12f * Mathf.Sin(Mathf.Clamp01((p.z - 1.42f) / .30f) * Mathf.PI);
-            return Mathf.Lerp(lower,middley,Mathf.Clamp01((p.y + .015f) / .10f)) - Mathf.Abs(p.x);
+            float back = .235f - .28f * Mathf.Max(0f, p.z - 1.48f);
+            float front = .235f - .12f * Mathf.Sin(Mathf.Clamp01((p.z - 1.42f) / .30f) * Mathf.PI);
+            return Mathf.Lerp(back,front,Mathf.Clamp01((p.y + .015f) / .10f)) - Mathf.Abs(p.x);
         }
         private static float Neckline(Vector3 p)
         {
@@ -481,22 +481,22 @@ namespace Fitness
             }
             private void Surface(Vertex a,Vertex b,Vertex c,float ease,Shape shape,int depth)
             {
-                float longestAB = (a.Position-b.Position).sqrMagnitude;
-                float longestBC = (b.Position-c.Position).sqrMagnitude;
-                float longestCA = (c.Position-a.Position).sqrMagnitude;
+                float squaredAB = (a.Position-b.Position).sqrMagnitude;
+                float squaredBC = (b.Position-c.Position).sqrMagnitude;
+                float squaredCA = (c.Position-a.Position).sqrMagnitude;
                 // Drape is not linear, so triangles are halved along their longest edge until no
                 // edge exceeds 0.055 or six splits are made. That gives at most 64 pieces per
                 // input triangle.
-                if (depth<6 && Mathf.Max(longestAB,Mathf.Max(longestBC,longestCA))>.055f*.055f)
+                if (depth<6 && Mathf.Max(squaredAB,Mathf.Max(squaredBC,squaredCA))>.055f*.055f)
                 {
                     // Split the longest 3-D edge, preserving smooth interpolated
                     // normals/UVs/bones.
-                    Vertex persistent;
-                    if (longestAB>=longestBC && longestAB>=longestCA)
-                    { persistent=Vertex.Between(a,b,.5f); Surface(a,persistent,c,ease,shape,depth+1); Surface(persistent,b,c,ease,shape,depth+1); return; }
-                    if (longestBC>=longestCA)
-                    { persistent=Vertex.Between(b,c,.5f); Surface(a,b,persistent,ease,shape,depth+1); Surface(a,persistent,c,ease,shape,depth+1); return; }
-                    persistent=Vertex.Between(c,a,.5f); Surface(a,b,persistent,ease,shape,depth+1); Surface(persistent,b,c,ease,shape,depth+1); return;
+                    Vertex middle;
+                    if (squaredAB>=squaredBC && squaredAB>=squaredCA)
+                    { middle=Vertex.Between(a,b,.5f); Surface(a,middle,c,ease,shape,depth+1); Surface(middle,b,c,ease,shape,depth+1); return; }
+                    if (squaredBC>=squaredCA)
+                    { middle=Vertex.Between(b,c,.5f); Surface(a,b,middle,ease,shape,depth+1); Surface(a,middle,c,ease,shape,depth+1); return; }
+                    middle=Vertex.Between(c,a,.5f); Surface(a,b,middle,ease,shape,depth+1); Surface(middle,b,c,ease,shape,depth+1); return;
                 }
                 Vector3 pa = Drape(a.Position, a.Normal, ease, shape);
                 Vector3 pb = Drape(b.Position, b.Normal, ease, shape);
@@ -511,9 +511,9 @@ namespace Fitness
             {
                 if (depth<6 && (a.Position-b.Position).sqrMagnitude>.055f*.055f)
                 {
-                    Vertex persistent=Vertex.Between(a,b,.5f);
-                    TurnedEdge(a,persistent,ease,shape,depth+1);
-                    TurnedEdge(persistent,b,ease,shape,depth+1);
+                    Vertex middle=Vertex.Between(a,b,.5f);
+                    TurnedEdge(a,middle,ease,shape,depth+1);
+                    TurnedEdge(middle,b,ease,shape,depth+1);
                     return;
                 }
                 Vector3 da=Drape(a.Position,a.Normal,ease,shape), db=Drape(b.Position,b.Normal,ease,shape);
