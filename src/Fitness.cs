@@ -71,11 +71,10 @@ namespace Fitness
             // There is one key per world, holding the UID as 16 lowercase hex digits. For example,
             // UID 255 ends the key with "00000000000000ff".
             state.Key = "minetix.fitness.treadmillMetres." + world.ToString("x16", CultureInfo.InvariantCulture);
-            double metres;
             // A missing, unparsable, NaN, infinite or negative stored value starts this world at
             // 0.
             state.Metres = player.m_customData.TryGetValue(state.Key, out string value)
-                && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out metres)
+                && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double metres)
                 && !double.IsNaN(metres) && !double.IsInfinity(metres) && metres >= 0d
                     ? metres : 0d;
             // -1 matches no published value, so the next Add republishes this world's total.
@@ -285,7 +284,6 @@ namespace Fitness
             SportswearPiece piece, ItemDrop.ItemData.ItemType slot, float weight,
             Jotunn.Configs.RequirementConfig[] requirements, string iconStem)
         {
-            const int collections = 3;
             var item = new CustomItem(id, source, new Jotunn.Configs.ItemConfig
             {
                 Name = name,
@@ -302,7 +300,7 @@ namespace Fitness
             // Recorded before any later step can throw, so Shutdown can remove a partially
             // registered item.
             ownedItems.Add(item);
-            Sprite[] icons = new Sprite[collections];
+            Sprite[] icons = new Sprite[SportswearStyles.Count];
             for (int i = 0; i < icons.Length; i++)
             {
                 icons[i] = LoadIcon(iconStem + SportswearStyles.IconSuffix(i) + ".png");
@@ -320,7 +318,7 @@ namespace Fitness
                 m_weight = weight,
                 m_maxStackSize = 1,
                 m_maxQuality = 1,
-                m_variants = collections,
+                m_variants = SportswearStyles.Count,
                 m_armor = 1f,
                 m_armorPerLevel = 0f,
                 m_armorMaterial = null,
