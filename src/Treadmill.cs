@@ -212,7 +212,7 @@ internal sealed class Treadmill : MonoBehaviour, Interactable, Hoverable {
       // This catches detaches started elsewhere: the runner is no longer on this treadmill's
       // point.
       if (active && active!.runner == __instance && __instance.GetAttachPoint() != active.attachPoint) {
-        active!.StopTraining();
+        active.StopTraining();
       }
     }
   }
@@ -221,10 +221,10 @@ internal sealed class Treadmill : MonoBehaviour, Interactable, Hoverable {
     [HarmonyPrefix]
     private static void Prefix(Player __instance) {
       if (active && active!.runner == __instance) {
-        active!.StopTraining();
+        active.StopTraining();
       }
       if (pending && pending!.requestingPlayer == __instance) {
-        pending!.CancelRequest();
+        pending.CancelRequest();
       }
     }
   }
@@ -236,15 +236,15 @@ internal sealed class Treadmill : MonoBehaviour, Interactable, Hoverable {
       // Train runs after the game's own fixed update for the runner, so its animation values win
       // for this step.
       if (active && __instance == active!.runner) {
-        active!.Train(active!.runner!, dt);
+        active.Train(active.runner, dt);
       }
     }
   }
 
   internal static bool IsTraining(Player? player) {
-    return active && active!.isActiveAndEnabled && active!.runner == player && player
+    return active && active!.isActiveAndEnabled && active.runner == player && player
       && player!.isActiveAndEnabled && !player.IsDead() && !player.IsTeleporting()
-      && player.GetAttachPoint() == active!.attachPoint;
+      && player.GetAttachPoint() == active.attachPoint;
   }
 
   internal static bool IsTrainingRun(Player? player) {
@@ -285,14 +285,14 @@ internal sealed class Treadmill : MonoBehaviour, Interactable, Hoverable {
       StopTraining();
       return true;
     }
-    if (!CanStart(player!)) {
+    if (!CanStart(player)) {
       return false;
     }
     if (HasOccupant()) {
       player.Message(MessageHud.MessageType.Center, "This treadmill is in use.");
       return false;
     }
-    if (active!) {
+    if (active) {
       active!.StopTraining();
     }
     if (pending) {
@@ -318,25 +318,25 @@ internal sealed class Treadmill : MonoBehaviour, Interactable, Hoverable {
   public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
   private bool CanStart(Player player) {
-    return isActiveAndEnabled && player && player!.isActiveAndEnabled && player == Player.m_localPlayer
-      && !player!.IsDead() && !player.IsTeleporting() && !player.IsAttached()
+    return isActiveAndEnabled && player && player.isActiveAndEnabled && player == Player.m_localPlayer
+      && !player.IsDead() && !player.IsTeleporting() && !player.IsAttached()
       && !player.IsEncumbered() && !player.IsCrouching() && !player.InDodge()
-      && !player.InAttack() && !player.InPlaceMode() && !player!.IsSwimming()
-      && !player!.IsFlying() && !player!.IsDebugFlying() && player!.CanMove()
-      && player!.HaveStamina() && TakeInput(player)
-      && (player!.transform.position - attachPoint!.position).sqrMagnitude < UseDistance * UseDistance;
+      && !player.InAttack() && !player.InPlaceMode() && !player.IsSwimming()
+      && !player.IsFlying() && !player.IsDebugFlying() && player.CanMove()
+      && player.HaveStamina() && TakeInput(player)
+      && (player.transform.position - attachPoint!.position).sqrMagnitude < UseDistance * UseDistance;
   }
 
   /// <summary>
   /// Without ZNet this is 0, so every granted lease counts as expired.
   /// </summary>
-  private static long NetworkTicks => ZNet.instance ? ZNet.instance!.GetTime().Ticks : 0L;
+  private static long NetworkTicks => ZNet.instance ? ZNet.instance.GetTime().Ticks : 0L;
 
   private bool HasOccupant() {
     // An expired lease counts as free even before the owner clears the fields.
     return initialized && view && view!.IsValid()
-      && view!.GetZDO().GetZDOID(UserKey) != ZDOID.None
-      && view!.GetZDO().GetLong(LeaseKey) > NetworkTicks;
+      && view.GetZDO().GetZDOID(UserKey) != ZDOID.None
+      && view.GetZDO().GetLong(LeaseKey) > NetworkTicks;
   }
 
   /// <summary>
@@ -345,12 +345,12 @@ internal sealed class Treadmill : MonoBehaviour, Interactable, Hoverable {
   /// </summary>
   private bool VerifyUser(long sender, ZDOID id) {
     ZDO? zdo = ZDOMan.instance.GetZDO(id);
-    if (zdo == null || zdo!.GetOwner() != sender) {
+    if (zdo == null || zdo.GetOwner() != sender) {
       return false;
     }
     List<Player> players = Player.GetAllPlayers();
-    for (int i = 0; i < players!.Count; i++) {
-      Player player = players![i];
+    for (int i = 0; i < players.Count; i++) {
+      Player player = players[i];
       if (player.GetZDOID() == id) {
         return !player.IsDead() && !player.IsTeleporting()
           && (player.transform.position - attachPoint!.position).sqrMagnitude < UseDistance * UseDistance;
@@ -376,7 +376,7 @@ internal sealed class Treadmill : MonoBehaviour, Interactable, Hoverable {
     // Grant the lease if the piece is free, or if the same peer, user and token ask again.
     if (isActiveAndEnabled && requestToken != 0 && VerifyUser(sender, id)
         && (!HasOccupant() || MatchesReservation(sender, id, requestToken))) {
-      ZDO zdo = view!.GetZDO();
+      ZDO zdo = view.GetZDO();
       zdo.Set(UserKey, id);
       zdo.Set(PeerKey, sender);
       zdo.Set(TokenKey, requestToken);
@@ -384,7 +384,7 @@ internal sealed class Treadmill : MonoBehaviour, Interactable, Hoverable {
       zdo.Set(LeaseKey, lease);
     }
     // A reply is always sent. A lease of 0 means refused.
-    view!.InvokeRPC(sender, LeaseRpc, id, requestToken, lease);
+    view.InvokeRPC(sender, LeaseRpc, id, requestToken, lease);
   }
 
   private void RenewUse(long sender, ZDOID id, int requestToken) {
@@ -395,26 +395,26 @@ internal sealed class Treadmill : MonoBehaviour, Interactable, Hoverable {
     if (isActiveAndEnabled && HasOccupant() && MatchesReservation(sender, id, requestToken)
         && VerifyUser(sender, id)) {
       lease = NetworkTicks + LeaseTicks;
-      view!.GetZDO().Set(LeaseKey, lease);
+      view.GetZDO().Set(LeaseKey, lease);
     }
-    view!.InvokeRPC(sender, LeaseRpc, id, requestToken, lease);
+    view.InvokeRPC(sender, LeaseRpc, id, requestToken, lease);
   }
 
   private void ReceiveLease(long sender, ZDOID id, int requestToken, long lease) {
     // Only the current ZDO owner's replies count, since only the owner writes the reservation.
-    if (!initialized || !view!.IsValid() || sender != view!.GetZDO().GetOwner()) {
+    if (!initialized || !view!.IsValid() || sender != view.GetZDO().GetOwner()) {
       return;
     }
     // This reply belongs to a different user or an older request. If it granted a lease, hand it
     // back so the piece does not stay blocked for 5 s.
     if (id != userId || requestToken != token) {
       if (lease > 0L) {
-        view!.InvokeRPC(ReleaseRpc, id, requestToken);
+        view.InvokeRPC(ReleaseRpc, id, requestToken);
       }
       return;
     }
     // Already running, so this is a heartbeat reply. A refused or expired lease ends the run.
-    if (runner!) {
+    if (runner) {
       if (lease <= NetworkTicks) {
         StopTraining();
       } else {
@@ -423,7 +423,7 @@ internal sealed class Treadmill : MonoBehaviour, Interactable, Hoverable {
       return;
     }
     Player? player = requestingPlayer;
-    if (pending != this || !player!
+    if (pending != this || !player
         || Time.time > requestTimeout || !CanStart(player!) || lease <= NetworkTicks) {
       if (player && lease <= NetworkTicks) {
         player.Message(MessageHud.MessageType.Center, "The treadmill is unavailable.");
@@ -431,7 +431,7 @@ internal sealed class Treadmill : MonoBehaviour, Interactable, Hoverable {
       // Release here only when another treadmill is now pending. In that case CancelRequest
       // returns early and would not send the release itself.
       if (lease > 0L && pending != this) {
-        view!.InvokeRPC(ReleaseRpc, id, requestToken);
+        view.InvokeRPC(ReleaseRpc, id, requestToken);
       }
       CancelRequest();
       return;
@@ -441,19 +441,19 @@ internal sealed class Treadmill : MonoBehaviour, Interactable, Hoverable {
     requestingPlayer = null;
     pending = null;
     // Only one treadmill can be active per client.
-    if (active!) {
+    if (active) {
       active!.StopTraining();
     }
     active = this;
     runner = player;
     runner!.m_onDamaged += OnRunnerDamaged;
-    runner!.m_onDeath += OnRunnerDeath;
+    runner.m_onDeath += OnRunnerDeath;
     // Clear leftover movement and run input before attaching.
-    runner!.m_autoRun = false;
-    runner!.SetMoveDir(Vector3.zero);
+    runner.m_autoRun = false;
+    runner.SetMoveDir(Vector3.zero);
     runner.SetRun(false);
     StopEmote(runner);
-    runner.AttachStart(attachPoint!, gameObject, true, false, false, "onGround", new Vector3(-1.45f, -0.45f, 0f), null);
+    runner.AttachStart(attachPoint, gameObject, true, false, false, "onGround", new Vector3(-1.45f, -0.45f, 0f), null);
     nextHeartbeat = Time.time + 1f;
     // AttachStart may not attach. Stopping then releases the lease that was just granted.
     if (runner.GetAttachPoint() != attachPoint) {
@@ -482,7 +482,7 @@ internal sealed class Treadmill : MonoBehaviour, Interactable, Hoverable {
       return;
     }
     // The owner wipes expired reservations so stale user data does not linger in the ZDO.
-    if (view!.IsOwner() && view!.GetZDO().GetZDOID(UserKey) != ZDOID.None && !HasOccupant()) {
+    if (view.IsOwner() && view.GetZDO().GetZDOID(UserKey) != ZDOID.None && !HasOccupant()) {
       ClearReservation();
     }
     if (requestingPlayer && (Time.time > requestTimeout || !CanStart(requestingPlayer!))) {
@@ -495,11 +495,11 @@ internal sealed class Treadmill : MonoBehaviour, Interactable, Hoverable {
     // Renew once per second against the 5 s lease.
     if (runner && Time.time >= nextHeartbeat) {
       nextHeartbeat = Time.time + 1f;
-      view!.InvokeRPC(HeartbeatRpc, userArguments);
+      view.InvokeRPC(HeartbeatRpc, userArguments);
     }
     if (visual && HasOccupant()) {
       // Remote occupants have no local runner here, so the belt uses a fixed speed of 6.
-      visual!.Advance((runner ? runner!.m_runSpeed * RunSpeedFactor(runner!) : 6f), Time.deltaTime);
+      visual!.Advance((runner ? runner!.m_runSpeed * RunSpeedFactor(runner) : 6f), Time.deltaTime);
     }
   }
 
@@ -509,11 +509,11 @@ internal sealed class Treadmill : MonoBehaviour, Interactable, Hoverable {
     return TakeInput(player)
       || (InventoryGui.IsVisible() && !player.IsDead() && !player.InCutscene()
         && !player.IsTeleporting()
-        && (!Chat.instance || !Chat.instance!.HasFocus())
+        && (!Chat.instance || !Chat.instance.HasFocus())
         && !Console.IsVisible() && !TextInput.IsVisible() && !StoreGui.IsVisible()
-        && !Menu.IsVisible() && (!TextViewer.instance || !TextViewer.instance!.IsVisible())
+        && !Menu.IsVisible() && (!TextViewer.instance || !TextViewer.instance.IsVisible())
         && !Minimap.IsOpen() && !GameCamera.InFreeFly() && !PlayerCustomizaton.IsBarberGuiVisible()
-        && Hud.instance && !Hud.instance!.m_buildUi.SearchFieldFocused);
+        && Hud.instance && !Hud.instance.m_buildUi.SearchFieldFocused);
   }
 
   private void Train(Player player, float dt) {
@@ -575,7 +575,7 @@ internal sealed class Treadmill : MonoBehaviour, Interactable, Hoverable {
     }
     requestingPlayer = null;
     if (view && view!.IsValid() && userArguments != null) {
-      view!.InvokeRPC(ReleaseRpc, userArguments);
+      view.InvokeRPC(ReleaseRpc, userArguments);
     }
     // Heartbeats still use userArguments while running, so keep them.
     if (!runner) {
@@ -596,7 +596,7 @@ internal sealed class Treadmill : MonoBehaviour, Interactable, Hoverable {
     if (player != null) {
       player.m_onDamaged -= OnRunnerDamaged;
       player.m_onDeath -= OnRunnerDeath;
-      if (player!) {
+      if (player) {
         Running(player) = false;
         if (player.GetAttachPoint() == attachPoint) {
           player.AttachStop();
@@ -609,7 +609,7 @@ internal sealed class Treadmill : MonoBehaviour, Interactable, Hoverable {
         }
       }
       if (view && view!.IsValid() && userArguments != null) {
-        view!.InvokeRPC(ReleaseRpc, userArguments);
+        view.InvokeRPC(ReleaseRpc, userArguments);
       }
       userArguments = null;
     }
@@ -622,7 +622,7 @@ internal sealed class Treadmill : MonoBehaviour, Interactable, Hoverable {
   private void OnDisable() {
     StopTraining();
     CancelRequest();
-    if (initialized && view && view!.IsValid() && view!.IsOwner()) {
+    if (initialized && view && view!.IsValid() && view.IsOwner()) {
       ClearReservation();
     }
   }
@@ -643,16 +643,16 @@ internal sealed class Treadmill : MonoBehaviour, Interactable, Hoverable {
     // Disabling runs OnDisable, which stops any run and releases reservations.
     for (int i = instances.Count - 1; i >= 0; --i) {
       if (instances[i]) {
-        instances[i]!.enabled = false;
+        instances[i].enabled = false;
       }
     }
     if (registeredPiece != null) {
-      GameObject? prefab = registeredPiece!.PiecePrefab;
+      GameObject? prefab = registeredPiece.PiecePrefab;
       if (prefab) {
         // Take the prefab out of the hammer table before destroying it.
         PieceTable? table = PieceManager.Instance.GetPieceTable("Hammer");
         if (table) {
-          table!.m_pieces.Remove(prefab);
+          table.m_pieces.Remove(prefab);
         }
         PieceManager.Instance.RemovePiece(registeredPiece);
         UnityEngine.Object.Destroy(prefab);
