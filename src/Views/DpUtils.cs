@@ -26,7 +26,7 @@ namespace Fitness.Views
         public static float DpToPixels(float dp)
         {
             // Left unrounded so fractional pixels survive.
-            return (float)DpTypeConverter.Instance.ConvertToPixel(dp / DpPixelDivider);
+            return DpTypeConverter.Instance.ConvertToPixel(dp / DpPixelDivider);
         }
 
         public static Size2D DpToPixels(Size2D size)
