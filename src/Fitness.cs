@@ -170,7 +170,7 @@ namespace Fitness
         private static readonly List<Sprite> ownedIcons = new List<Sprite>(15);
         private static SE_Stats ownedSetEffect;
         private static CustomStatusEffect ownedSetRegistration;
-        private static readonly AccessTools.FieldRef<Jotunn.Managers.ItemManager, HashSet<CustomStatusEffect>>
+        internal static readonly AccessTools.FieldRef<Jotunn.Managers.ItemManager, HashSet<CustomStatusEffect>>
             StatusEffects = AccessTools.FieldRefAccess<Jotunn.Managers.ItemManager, HashSet<CustomStatusEffect>>(
                 "StatusEffects");
         private static HashSet<CustomStatusEffect> ownedSetRegistry;

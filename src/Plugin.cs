@@ -96,7 +96,7 @@ public sealed class Plugin : BaseUnityPlugin
         foreach (var customEffect in strainEffects)
         {
             if (ObjectDB.instance) ObjectDB.instance.m_StatusEffects.Remove(customEffect.StatusEffect);
-            AccessTools.FieldRefAccess<ItemManager, HashSet<CustomStatusEffect>>("StatusEffects")(ItemManager.Instance).Remove(customEffect);
+            Sportswear.StatusEffects(ItemManager.Instance).Remove(customEffect);
             Destroy(customEffect.StatusEffect);
         }
         strainEffects.Clear();
